@@ -1,0 +1,10 @@
+namespace HighSpeedDataAnalyzer
+{
+    class InCylPresAnalysis
+    {
+        public InCylPresAnalysis()
+        {
+
+        }
+    }
+}
