@@ -463,13 +463,13 @@ namespace HighSpeedDataAnalyzer
             labelStatus.Width = ClientSize.Width - 20;
             settingsGridView.Location = new Point(labelStatus.Location.X, labelStatus.Location.Y + labelStatus.Size.Height);
             settingsGridView.Width = calGridView.Visible? (int)(0.6*labelStatus.Width): labelStatus.Width;
-            settingsGridView.Height = settingsGridView.Rows.GetRowsHeight(DataGridViewElementStates.None) + settingsGridView.ColumnHeadersHeight + 20;
+            settingsGridView.Height = settingsGridView.Rows.GetRowsHeight(DataGridViewElementStates.Visible) + settingsGridView.ColumnHeadersHeight + 20;
 			vseGridView.Location = new Point(settingsGridView.Location.X, settingsGridView.Location.Y + settingsGridView.Size.Height);
             vseGridView.Width = settingsGridView.Width;
-            vseGridView.Height = vseGridView.Rows.GetRowsHeight(DataGridViewElementStates.None) + vseGridView.ColumnHeadersHeight + 20;
+            vseGridView.Height = vseGridView.Rows.GetRowsHeight(DataGridViewElementStates.Visible) + vseGridView.ColumnHeadersHeight + 20;
 			resultsGridView.Location = new Point(vseGridView.Location.X, vseGridView.Location.Y + vseGridView.Size.Height);
             resultsGridView.Width = vseGridView.Width;
-            resultsGridView.Height = resultsGridView.Rows.GetRowsHeight(DataGridViewElementStates.None) + resultsGridView.ColumnHeadersHeight + 30;
+            resultsGridView.Height = resultsGridView.Rows.GetRowsHeight(DataGridViewElementStates.Visible) + resultsGridView.ColumnHeadersHeight + 30;
             calGridView.Location = new Point(settingsGridView.Location.X + settingsGridView.Width + 20, settingsGridView.Location.Y);
             calGridView.Width = labelStatus.Width - settingsGridView.Width - 20;
             calGridView.Height = settingsGridView.Height + vseGridView.Height + resultsGridView.Height;
