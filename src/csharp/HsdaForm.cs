@@ -116,6 +116,9 @@ namespace HighSpeedDataAnalyzer
             createResultsDataGridView();
             createGraph();
             createGraphTD();
+            // Create the hidden controls' handles on this thread: Mono binds a handle to the thread that creates it
+            IntPtr calGridHandle = calGridView.Handle;
+            IntPtr graphTDHandle = zedGraphTD.Handle;
 
             tcpClient = new TcpClient(statusChangedEventHandler, calArrivedEventHandler, recordingDoneEventHandler, recordingDoneEventHandlerTD);
             csvDataLogger = new CsvDataLogger();
@@ -540,7 +543,7 @@ namespace HighSpeedDataAnalyzer
 
         private bool IsValidFilename(string testName)
         {
-            var containsInvalidChars = new Regex("[" + Regex.Escape(new String(Path.GetInvalidPathChars())) + "]");
+            var containsInvalidChars = new Regex("[" + Regex.Escape(new String(Path.GetInvalidFileNameChars())) + "]");
             if (containsInvalidChars.IsMatch(testName))
             {
                 return false;
@@ -763,7 +766,7 @@ namespace HighSpeedDataAnalyzer
             {
                 if (tcpClient.getNumberOfCyclesRecorded() > 0)
                 {
-                    var fullPath = savePath + "\\" + dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_hh-mm-ss") + ".csv";
+                    var fullPath = Path.Combine(savePath, dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_hh-mm-ss") + ".csv");
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Recording Done. Writing data to " + fullPath));
                     csvDataLogger.logData(fullPath, tcpClient.getRecordedCycles(), tcpClient.getNumberOfCyclesRecorded());
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Saved data to " + fullPath + ".  Running."));
@@ -780,7 +783,7 @@ namespace HighSpeedDataAnalyzer
         {
             if (isAlive)
             {
-                    var fullPath = savePath + "\\" + dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_hh-mm-ss") + ".csv";
+                    var fullPath = Path.Combine(savePath, dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_hh-mm-ss") + ".csv");
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Recording Done. Writing data to " + fullPath));
                     csvDataLogger.logData(fullPath, data);
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Saved data to " + fullPath + ".  Running."));
