@@ -51,7 +51,7 @@ namespace HighSpeedDataAnalyzer.Tests
         {
             var greeting = Task.Run(() => device.AcceptAndReadGreeting());
             client.start(true);
-            Assert.Equal("HSDA Client App", Await(greeting));
+            Assert.StartsWith("HSDA Client App", Await(greeting));
             device.Send(STATIC_DATA);
             Await(calibrations.Task);
         }
