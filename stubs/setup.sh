@@ -11,4 +11,4 @@ echo "pi:$password" | chpasswd
 install -d -o pi -g pi /home/pi/lib
 ssh-keygen -A
 mkdir -p /run/sshd
-pgrep -x sshd >/dev/null || /usr/sbin/sshd
+pgrep -x -r S,R,D sshd >/dev/null || /usr/sbin/sshd
