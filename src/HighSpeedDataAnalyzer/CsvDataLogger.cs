@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.IO;
 
@@ -38,16 +39,16 @@ namespace HighSpeedDataAnalyzer
             // Data rows
             for (int r = 0; r < data.time.Length; r++)
             {
-                csvString.Append(data.time[r]).Append(",");
+                csvString.Append(data.time[r].ToString(CultureInfo.InvariantCulture)).Append(",");
 
                 for (int c = 0; c < data.analogChannels.Length; c++)
                 {
-                    csvString.Append(data.analogChannels[c][r]).Append(",");
+                    csvString.Append(data.analogChannels[c][r].ToString(CultureInfo.InvariantCulture)).Append(",");
                 }
 
                 for (int c = 0; c < data.counterChannels.Length; c++)
                 {
-                    csvString.Append(data.counterChannels[c][r]).Append(",");
+                    csvString.Append(data.counterChannels[c][r].ToString(CultureInfo.InvariantCulture)).Append(",");
                 }
 
                 csvString.Append("\n");
@@ -86,7 +87,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.crankAngle50).Append(",,");
+                    csvString.Append(cyl.analysisResult.crankAngle50.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -96,7 +97,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.grossImep).Append(",,");
+                    csvString.Append(cyl.analysisResult.grossImep.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -106,7 +107,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.netImep).Append(",,");
+                    csvString.Append(cyl.analysisResult.netImep.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -116,7 +117,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.pumpingLoss).Append(",,");
+                    csvString.Append(cyl.analysisResult.pumpingLoss.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -126,7 +127,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.maxPressure).Append(",,");
+                    csvString.Append(cyl.analysisResult.maxPressure.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -136,7 +137,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.maxPressureAngle).Append(",,");
+                    csvString.Append(cyl.analysisResult.maxPressureAngle.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -146,7 +147,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.maxPressureRiseRate).Append(",,");
+                    csvString.Append(cyl.analysisResult.maxPressureRiseRate.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -156,7 +157,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.heatRelease50).Append(",,");
+                    csvString.Append(cyl.analysisResult.heatRelease50.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -166,7 +167,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.engineSpeed).Append(",,");
+                    csvString.Append(cyl.analysisResult.engineSpeed.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -176,7 +177,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.pressureManifold).Append(",,");
+                    csvString.Append(cyl.analysisResult.pressureManifold.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -186,7 +187,7 @@ namespace HighSpeedDataAnalyzer
             {
                 foreach (CylinderData cyl in cycles[c].getCylinders())
                 {
-                    csvString.Append(cyl.analysisResult.pressureShift).Append(",,");
+                    csvString.Append(cyl.analysisResult.pressureShift.ToString(CultureInfo.InvariantCulture)).Append(",,");
                 }
             }
             csvString.Append("\n");
@@ -205,15 +206,15 @@ namespace HighSpeedDataAnalyzer
             foreach (double ca720 in cycles[0].getCylinders()[0].crankAngleArray)
             {
                 int ca360 = r - 540;
-                csvString.Append(ca720).Append(",");
+                csvString.Append(ca720.ToString(CultureInfo.InvariantCulture)).Append(",");
                 for (int c = 0; c < numberOfCycles; c++)
                 {
                     foreach (CylinderData cyl in cycles[c].getCylinders())
                     {
-                        csvString.Append(cyl.pressureArray[r]).Append(",");
+                        csvString.Append(cyl.pressureArray[r].ToString(CultureInfo.InvariantCulture)).Append(",");
 
                         double hrr = ca360 >= 0 && ca360 < 360 ? cyl.heatReleaseRateArray[ca360] : 0;
-                        csvString.Append(hrr).Append(",");
+                        csvString.Append(hrr.ToString(CultureInfo.InvariantCulture)).Append(",");
                     }
                 }
                 csvString.Append("\n");

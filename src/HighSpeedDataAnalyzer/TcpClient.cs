@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -172,17 +173,24 @@ namespace HighSpeedDataAnalyzer {
 
     private void readDataFromServer() {
       byte[] msgArray = new byte[TCP_MAX_SIZE_BYTES];
+      int bytesPending = 0;
 
       try {
         while (isRunning) {
-          int bytesReceivedLength = clientSocket.Receive(msgArray);
+          int bytesReceivedLength = clientSocket.Receive(msgArray, bytesPending, msgArray.Length - bytesPending, SocketFlags.None);
 
           if (bytesReceivedLength == 0) {
             throw new MessageProcessingException(COMMUNICATION_ERROR, COMMUNICATION_ERROR_ID7);
           }
 
+          bytesReceivedLength += bytesPending;
+          bytesPending = 0;
+
           if (!receivedStaticData) {
             processStaticData(msgArray, bytesReceivedLength);
+          }
+          else if (msgArray[bytesReceivedLength-1] != '|' && bytesReceivedLength < msgArray.Length) { //split message: keep it until the rest arrives
+            bytesPending = bytesReceivedLength;
           }
           else {
             processMessage(msgArray, bytesReceivedLength);
@@ -249,7 +257,7 @@ namespace HighSpeedDataAnalyzer {
               throw new MessageProcessingException(DATA_PROCESSING_ERROR, DATA_PROCESSING_ERROR_ID4);
             }
 
-            staticData.Add(new CalItem(Convert.ToInt32(subBufferArray[0]), subBufferArray[1], Convert.ToDouble(subBufferArray[2])));
+            staticData.Add(new CalItem(Convert.ToInt32(subBufferArray[0]), subBufferArray[1], Convert.ToDouble(subBufferArray[2], CultureInfo.InvariantCulture)));
           }
         }
       }
@@ -345,7 +353,7 @@ namespace HighSpeedDataAnalyzer {
       uint numBytesTransferring = BitConverter.ToUInt32(array, position);
       position += 4;
 
-      int sampleSetSizeBytes = NUMBER_OF_ANALOG_INPUTS + NUMBER_OF_COUNTER_INPUTS;
+      int sampleSetSizeBytes = (NUMBER_OF_ANALOG_INPUTS + NUMBER_OF_COUNTER_INPUTS) * 4;
       int numSamplesReceived = (int)(numBytesTransferring / sampleSetSizeBytes);
 
       for (int i = 0; i < numSamplesReceived; ++i) {
@@ -490,7 +498,7 @@ namespace HighSpeedDataAnalyzer {
     }
 
     public void processCalChanges(CalItem calItem) {
-      byte[] msgArray = System.Text.Encoding.ASCII.GetBytes("||," + calItem.calIndex.ToString() + "," + calItem.value.ToString() + "," + calItem.name + ",");
+      byte[] msgArray = System.Text.Encoding.ASCII.GetBytes("||," + calItem.calIndex.ToString() + "," + calItem.value.ToString(CultureInfo.InvariantCulture) + "," + calItem.name + ",");
       if (clientSocket.Send(msgArray) <= 0) {
         updateStatusCallback(COMMUNICATION_ERROR, COMMUNICATION_ERROR_ID6);
         return;

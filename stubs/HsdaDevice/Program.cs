@@ -253,7 +253,7 @@ namespace HsdaDevice
                     continue;
                 }
                 byte[] message = versionStateErrorMessage('T', 35 + 28 * SAMPLES_PER_MESSAGE);
-                int position = write(message, 30, (uint)(7 * SAMPLES_PER_MESSAGE));
+                int position = write(message, 30, (uint)(28 * SAMPLES_PER_MESSAGE)); // bytes of samples: 7 values of 4 bytes each
                 for (int i = 0; i < SAMPLES_PER_MESSAGE; i++, samplesSent++)
                 {
                     double time = (double)samplesSent / SAMPLES_PER_SECOND;

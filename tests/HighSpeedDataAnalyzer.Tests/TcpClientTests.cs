@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,7 +13,8 @@ namespace HighSpeedDataAnalyzer.Tests
     {
     }
 
-    // Each test runs the program's TcpClient against the test's own peer on port 8080 at hsda.local.
+    // Each test runs the program's TcpClient against the test's own peer on port 8080 at hsda.local,
+    // under a culture with a decimal comma: the device's messages and the CSV files keep decimal points.
     [Collection("Device")]
     public class TcpClientTests : IDisposable
     {
@@ -24,9 +26,11 @@ namespace HighSpeedDataAnalyzer.Tests
         private readonly TaskCompletionSource<TimeDomainData> recordingDoneTD = new TaskCompletionSource<TimeDomainData>();
         private readonly TcpClient client;
         private readonly FakeDevice device = new FakeDevice();
+        private readonly CultureInfo culture = CultureInfo.CurrentCulture;
 
         public TcpClientTests()
         {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             client = new TcpClient(
                 (text, code) => status.TrySetResult(code),
                 items => calibrations.TrySetResult(items),
@@ -38,6 +42,8 @@ namespace HighSpeedDataAnalyzer.Tests
         {
             client.stop();
             device.Dispose();
+            CultureInfo.DefaultThreadCurrentCulture = null;
+            CultureInfo.CurrentCulture = culture;
         }
 
         private static T Await<T>(Task<T> task)
@@ -70,7 +76,9 @@ namespace HighSpeedDataAnalyzer.Tests
         public void StatusAndAnalysisMessagesGiveTheLastCycle()
         {
             connect();
-            device.Send(FakeDevice.Message('V', FakeDevice.Vse, new uint[0]), FakeDevice.AnalysisResult(0, 10.0), FakeDevice.AnalysisResult(3, 40.0));
+            var lastMessage = FakeDevice.AnalysisResult(3, 40.0);
+            device.Send(FakeDevice.Message('V', FakeDevice.Vse, new uint[0]), FakeDevice.AnalysisResult(0, 10.0), lastMessage.Take(5000).ToArray());
+            device.Send(lastMessage.Skip(5000).ToArray()); // the rest of a message split across two reads
 
             var vse = client.getVseMessage();
             Assert.Equal(7u, vse.firmwareVersion);
@@ -120,6 +128,7 @@ namespace HighSpeedDataAnalyzer.Tests
             Assert.Equal("-360,0,0,1,0,2,0,3,0,10,0,11,0,12,0,13,0,", lines[15]);
             Assert.Equal("-60,6,-6,7,-5,8,-4,9,-3,16,4,17,5,18,6,19,7,", lines[15 + 600]);
             Assert.Equal(15 + 1440, lines.Length);
+            Assert.All(lines.Skip(15), line => Assert.Equal(1 + 16 + 1, line.Split(',').Length));
         }
 
         [Fact]
@@ -133,7 +142,7 @@ namespace HighSpeedDataAnalyzer.Tests
                 samples.AddRange(new[] { -10.0, -1.0, 0.0, 2.5, 10.0 }.Select(volts => FakeDevice.Volts(volts + i)));
                 samples.AddRange(new[] { 1000u + 58u * (uint)i, 5u + (uint)i });
             }
-            device.Send(FakeDevice.Message('T', FakeDevice.Vse, new[] { 3u * 7u }.Concat(samples)));
+            device.Send(FakeDevice.Message('T', FakeDevice.Vse, new[] { 3u * 28u }.Concat(samples)));
             Assert.Equal(3, client.getTimeDomainBufferPos());
 
             var data = client.getTimeDomainData(3);
