@@ -592,7 +592,7 @@ namespace HighSpeedDataAnalyzer
                 while (isRunning && isAlive)
                 {
                     var vseMessage = tcpClient.getVseMessage();
-                    if (vseMessage != null)
+                    if (vseMessage != null) vseGridView.Invoke(new Action(() =>
                     {
                         var row = dataSet.Tables[VSE_TABLE_ID].Rows[0];
                         row[FIRMWARE_VER] = vseMessage.firmwareVersion;
@@ -602,14 +602,14 @@ namespace HighSpeedDataAnalyzer
                         row[NUM_SYNC_FAILURES] = vseMessage.numberOfSyncFailures;
                         row[NUM_CAN_SENT] = vseMessage.numberOfCanSent;
                         row[NUM_CAN_FAILED] = vseMessage.numberOfCanFailed;
-                    }
+                    }));
 
                     if (tcpClient.isAngularDomainDataAvailable())
                     {
                         var cycleData = tcpClient.getLastCycleData();
                         foreach (var cylinderData in cycleData.getCylinders())
                         {
-                            if (cylinderData != null)
+                            if (cylinderData != null) zedGraph.Invoke(new Action(() =>
                             {
                                 var firingOrder = cylinderData.firingOrder;
                                 var result = cylinderData.analysisResult;
@@ -635,7 +635,7 @@ namespace HighSpeedDataAnalyzer
                                     zedGraph.Invoke(new Action(() => zedGraph.RestoreScale(bottomPane)));
                                     isFirstPlot = false;
                                 }
-                            }
+                            }));
                         }
                         if (!zedGraph.Visible)
                         {
@@ -658,7 +658,7 @@ namespace HighSpeedDataAnalyzer
                             var decimationRatio = length/MAX_NUM_POINTS_TO_PLOT_IN_TIME_DOMAIN;
                             if (decimationRatio < 1) { decimationRatio = 1; }
 
-                            for (int ch=0; ch<5; ch++)
+                            for (int ch=0; ch<5; ch++) zedGraphTD.Invoke(new Action(() =>
                             {
                                 topListsTD[ch].Clear();
                                 for (int i=0; i<length; i++)
@@ -668,8 +668,8 @@ namespace HighSpeedDataAnalyzer
                                         topListsTD[ch].Add(data.time[i], data.analogChannels[ch][i]);
                                     }
                                 }
-                            }
-                            for (int ch=0; ch<2; ch++)
+                            }));
+                            for (int ch=0; ch<2; ch++) zedGraphTD.Invoke(new Action(() =>
                             {
                                 bottomListsTD[ch].Clear();
                                 for (int i=0; i<length; i++)
@@ -679,7 +679,7 @@ namespace HighSpeedDataAnalyzer
                                         bottomListsTD[ch].Add(data.time[i], data.counterChannels[ch][i]);    
                                     }
                                 }
-                            }
+                            }));
                             if (isFirstPlot)
                             {
                                 zedGraphTD.Invoke(new Action(() => zedGraphTD.RestoreScale(topPaneTD)));
@@ -724,20 +724,20 @@ namespace HighSpeedDataAnalyzer
         {
             if (isAlive)
             {
-                dataSet.Tables.Remove(CAL_TABLE_ID);
-                var newTable = new DataTable(CAL_TABLE_ID);
-                dataSet.Tables.Add(newTable);
-                addColumnToDataSet(newTable, typeof(string), "Cal");
-                addColumnToDataSet(newTable, typeof(double), "Value");
-                foreach (var calItem in calItems)
-                {
-                    DataRow row = newTable.NewRow();
-                    newTable.Rows.Add(row);
-                    row["Cal"] = calItem.name;
-                    row["Value"] = calItem.value;
-                }
                 calGridView.Invoke(new Action(() => 
                 {
+                    dataSet.Tables.Remove(CAL_TABLE_ID);
+                    var newTable = new DataTable(CAL_TABLE_ID);
+                    dataSet.Tables.Add(newTable);
+                    addColumnToDataSet(newTable, typeof(string), "Cal");
+                    addColumnToDataSet(newTable, typeof(double), "Value");
+                    foreach (var calItem in calItems)
+                    {
+                        DataRow row = newTable.NewRow();
+                        newTable.Rows.Add(row);
+                        row["Cal"] = calItem.name;
+                        row["Value"] = calItem.value;
+                    }
                     if (!calGridView.Visible)
                     {
                         calGridView.Visible = true;
