@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 grep -q '[[:space:]]hsda\.local\([[:space:]]\|$\)' /etc/hosts || echo '127.0.0.1 hsda.local' >> /etc/hosts
 
-password=$(sed -n 's/.*string SEC = "\(.*\)";.*/\1/p' src/HighSpeedDataAnalyzer/Flash.cs)
+password=$(sed -n 's/.*string PASSWORD = "\(.*\)";.*/\1/p' src/HighSpeedDataAnalyzer/Flash.cs)
 id pi >/dev/null 2>&1 || useradd -m -s /bin/bash pi
 echo "pi:$password" | chpasswd
 install -d -o pi -g pi /home/pi/lib

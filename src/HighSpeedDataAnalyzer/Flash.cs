@@ -9,15 +9,15 @@ namespace HighSpeedDataAnalyzer
     {
         private const string USERNAME = "pi";
 
-        private string SEC = "YOUR_DEVICE_PASSWORD";
+        private string PASSWORD = "YOUR_DEVICE_PASSWORD";
 
         private SftpClient sftpClient;
         private SshClient sshClient;
 
         public Flash()
         {
-            sftpClient = new SftpClient("hsda.local", USERNAME, SEC);
-            sshClient = new SshClient("hsda.local", USERNAME, SEC);
+            sftpClient = new SftpClient("hsda.local", USERNAME, PASSWORD);
+            sshClient = new SshClient("hsda.local", USERNAME, PASSWORD);
         }
 
         private void uploadResourceFile(string resourcePath, string destinationPath)

@@ -64,7 +64,7 @@ namespace HighSpeedDataAnalyzer
 
         private bool isRunning = false;
 
-        private int minWindth = 0;
+        private int minWidth = 0;
         private Label labelStatus;
         private DataGridView settingsGridView;
         private DataGridView calGridView;
@@ -135,7 +135,7 @@ namespace HighSpeedDataAnalyzer
             createButton(buttonUpdate, "Update Firmware", buttonShowCal.Location.X + BUTTON_WIDTH + MARGIN, buttonUpdate_ClickEventHandler, "update", true);
             createButton(buttonAlgorithm, "Update Algorithm", buttonUpdate.Location.X + BUTTON_WIDTH + MARGIN, buttonAlgorithm_ClickEventHandler, "algorithm", true);
             createButton(buttonAbout, "About", buttonAlgorithm.Location.X + BUTTON_WIDTH + MARGIN, buttonAbout_ClickEventHandler, "about", true);
-            MinimumSize = new Size(minWindth+30, 420);
+            MinimumSize = new Size(minWidth+30, 420);
         }
 
         private void createButton(Button button, string toolTipText, int left, EventHandler eventHandler, 
@@ -151,7 +151,7 @@ namespace HighSpeedDataAnalyzer
 			button.FlatStyle = FlatStyle.Flat;
 			button.FlatAppearance.BorderSize = 0;
 			button.Enabled = enabled;
-			minWindth = minWindth + button.Width + MARGIN;
+			minWidth = minWidth + button.Width + MARGIN;
         }
 
         private void createStatusLabel()

@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 
 namespace HighSpeedDataAnalyzer {
   class TcpClient {
-    public const string HOSTANME = "hsda.local";
+    public const string HOSTNAME = "hsda.local";
     private const int PORT_NUM = 8080;
 
     public const int MAX_NUMBER_OF_CYCLES = 1000;
@@ -157,7 +157,7 @@ namespace HighSpeedDataAnalyzer {
 
     private IPAddress getIPAddress() {
       try {
-        IPHostEntry hostEntry = Dns.GetHostEntry(HOSTANME);
+        IPHostEntry hostEntry = Dns.GetHostEntry(HOSTNAME);
         foreach (IPAddress address in hostEntry.AddressList) {
           if (address.AddressFamily == AddressFamily.InterNetwork) {
             return address;
