@@ -6,7 +6,7 @@ namespace HighSpeedDataAnalyzer
 
         public CycleData()
         {
-            cylinderDataArray = new CylinderData[4];
+            cylinderDataArray = new CylinderData[TcpClient.NUMBER_OF_CYLINDERS];
         }
 
         public void addCylinder(CylinderData cylinder)

@@ -309,9 +309,9 @@ namespace HighSpeedDataAnalyzer
 
             Color[] colors = new Color[] {Color.Blue, Color.DarkOrange, Color.Green, Color.Red};
 
-            topLists = new PointPairList[4];
-            bottomLists = new PointPairList[4];
-            for (int i=0; i<4; i++)
+            topLists = new PointPairList[TcpClient.NUMBER_OF_CYLINDERS];
+            bottomLists = new PointPairList[TcpClient.NUMBER_OF_CYLINDERS];
+            for (int i=0; i<TcpClient.NUMBER_OF_CYLINDERS; i++)
             {
                 topLists[i] = new PointPairList();
                 topPane.CurveList.Add(new LineItem("FO" + (i+1), topLists[i], colors[i], SymbolType.None, 2));
@@ -354,15 +354,15 @@ namespace HighSpeedDataAnalyzer
 
             Color[] colors = new Color[] {Color.Blue, Color.DarkOrange, Color.Green, Color.Red, Color.Black};
 
-            topListsTD = new PointPairList[5];
-            bottomListsTD = new PointPairList[2];
-            for (int i=0; i<5; i++)
+            topListsTD = new PointPairList[TcpClient.NUMBER_OF_ANALOG_INPUTS];
+            bottomListsTD = new PointPairList[TcpClient.NUMBER_OF_COUNTER_INPUTS];
+            for (int i=0; i<TcpClient.NUMBER_OF_ANALOG_INPUTS; i++)
             {
                 topListsTD[i] = new PointPairList();
                 topPaneTD.CurveList.Add(new LineItem("CH" + (i+1), topListsTD[i], colors[i], SymbolType.None, 2));
             }
             var counterNames = new string[]{"CRANK","CAM"};
-            for (int i=0; i<2; i++)
+            for (int i=0; i<TcpClient.NUMBER_OF_COUNTER_INPUTS; i++)
             {
                 bottomListsTD[i] = new PointPairList();
                 bottomPaneTD.CurveList.Add(new LineItem(counterNames[i], bottomListsTD[i], colors[i], SymbolType.None, 2));
@@ -434,7 +434,7 @@ namespace HighSpeedDataAnalyzer
             addColumnToDataSet(table, typeof(double), ENG_SPEED);
             addColumnToDataSet(table, typeof(double), P_MANIFOLD);
             addColumnToDataSet(table, typeof(double), P_SHIFT);
-            for (int i=0; i<4; i++)
+            for (int i=0; i<TcpClient.NUMBER_OF_CYLINDERS; i++)
             {
                 DataRow row = table.NewRow();
                 row[CYLINDER] = string.Format("FO{0}", i+1);
@@ -523,10 +523,10 @@ namespace HighSpeedDataAnalyzer
             else if (colName.Equals(NUMBER_OF_CYCLES))
             {
                 var cyclesNum = Convert.ToInt32(dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][e.ColumnIndex]);
-                if ((cyclesNum < 1) || (cyclesNum > 1000))
+                if ((cyclesNum < 1) || (cyclesNum > TcpClient.MAX_NUMBER_OF_CYCLES))
                 {
                     dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][e.ColumnIndex] = 1;
-                    MessageBox.Show("\"" + cyclesNum + "\" is outside of allowed range [1 to " + 1000 + "]", "Out of Range Error");
+                    MessageBox.Show("\"" + cyclesNum + "\" is outside of allowed range [1 to " + TcpClient.MAX_NUMBER_OF_CYCLES + "]", "Out of Range Error");
                 }
             }
             else if (colName.Equals(TIME_DOMAIN_RANGE_SEC))
@@ -658,7 +658,7 @@ namespace HighSpeedDataAnalyzer
                             var decimationRatio = length/MAX_NUM_POINTS_TO_PLOT_IN_TIME_DOMAIN;
                             if (decimationRatio < 1) { decimationRatio = 1; }
 
-                            for (int ch=0; ch<5; ch++) zedGraphTD.Invoke(new Action(() =>
+                            for (int ch=0; ch<TcpClient.NUMBER_OF_ANALOG_INPUTS; ch++) zedGraphTD.Invoke(new Action(() =>
                             {
                                 topListsTD[ch].Clear();
                                 for (int i=0; i<length; i++)
@@ -669,7 +669,7 @@ namespace HighSpeedDataAnalyzer
                                     }
                                 }
                             }));
-                            for (int ch=0; ch<2; ch++) zedGraphTD.Invoke(new Action(() =>
+                            for (int ch=0; ch<TcpClient.NUMBER_OF_COUNTER_INPUTS; ch++) zedGraphTD.Invoke(new Action(() =>
                             {
                                 bottomListsTD[ch].Clear();
                                 for (int i=0; i<length; i++)
