@@ -30,8 +30,7 @@ namespace HighSpeedDataAnalyzer
 
         private SshCommand runCommand(string command)
         {
-            SshCommand retVal = sshClient.RunCommand(command);
-            return retVal;
+            return sshClient.RunCommand(command);
         }
 
         public string firmwareUpdate()

@@ -493,7 +493,6 @@ namespace HighSpeedDataAnalyzer
 
         private void dataGridView_DataError(object sender, DataGridViewDataErrorEventArgs e)
         {
-            var exception = e.Exception;
         }
 
         private void calGridView_CellValueChanged(object sender, DataGridViewCellEventArgs e)

@@ -4,10 +4,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement;
-using System.Windows.Forms;
-using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace HighSpeedDataAnalyzer {
   class TcpClient {
@@ -479,11 +475,11 @@ namespace HighSpeedDataAnalyzer {
     }
 
     private double scaleData(UInt32 value) { //units = rev/min or deg
-      return (double)value/1000.0 - 1000.0;
+      return value/1000.0 - 1000.0;
     }
 
     private double convertToVolts(UInt32 value) {
-      return (double)value/100000.0 - 10.0;
+      return value/100000.0 - 10.0;
     }
 
     public void startRecording(uint numberOfCyclesToRecord) {
@@ -536,7 +532,7 @@ namespace HighSpeedDataAnalyzer {
         for (int j = 0; j < NUMBER_OF_COUNTER_INPUTS; ++j) {
           counterChannels[j][i] = timeDomainData.counterChannels[j][i] - timeDomainData.counterChannels[j][0];
           if (counterChannels[j][i] < 0) {
-            counterChannels[j][i] = counterChannels[j][i] + (double)UInt32.MaxValue;
+            counterChannels[j][i] = counterChannels[j][i] + UInt32.MaxValue;
           }
         }
       }
