@@ -123,11 +123,13 @@ namespace HighSpeedDataAnalyzer {
 
         byte[] msgArray = System.Text.Encoding.ASCII.GetBytes("HSDA Client App");
         if (clientSocket.Send(msgArray) <= 0) {
+          clientSocket.Close();
           updateStatusCallback(COMMUNICATION_ERROR, COMMUNICATION_ERROR_ID1);
           return;
         }
       }
       catch (Exception e) {
+        clientSocket.Close();
         if (isFirstAttempt) {
           hsdaIPAddress = null;
           start(false);
@@ -202,8 +204,8 @@ namespace HighSpeedDataAnalyzer {
       finally {
         if (clientSocket.Connected) {
           clientSocket.Shutdown(SocketShutdown.Both);
-          clientSocket.Close();
         }
+        clientSocket.Close();
       }
     }
 
@@ -273,6 +275,7 @@ namespace HighSpeedDataAnalyzer {
     }
 
     private void processMessage(byte[] array, int bytesReceived) {
+      Array.Resize(ref array, bytesReceived); //the size checks below go by the array's length: keep only the bytes received
       if (array[0] != '|') {
         return;
       }

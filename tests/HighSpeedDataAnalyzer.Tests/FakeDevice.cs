@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -58,6 +60,27 @@ namespace HighSpeedDataAnalyzer.Tests
                 received.Append(Encoding.ASCII.GetString(buffer, 0, count));
             }
             return received.ToString();
+        }
+
+        // Drops the connection as a device does that is switched off: the program's next read fails.
+        public void Reset()
+        {
+            client.LingerState = new LingerOption(true, 0);
+            client.Close();
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        // The sockets this process holds open, from its file descriptors.
+        public static int OpenSockets()
+        {
+            var buffer = new byte[64];
+            return System.IO.Directory.GetFiles("/proc/self/fd").Count(fd =>
+            {
+                int length = readlink(fd, buffer, buffer.Length);
+                return length > 0 && Encoding.ASCII.GetString(buffer, 0, length).StartsWith("socket:");
+            });
         }
 
         public void Dispose()

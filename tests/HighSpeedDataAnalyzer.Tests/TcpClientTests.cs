@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -104,6 +105,16 @@ namespace HighSpeedDataAnalyzer.Tests
         }
 
         [Fact]
+        public void ShortAnalysisMessageIsReported()
+        {
+            connect();
+            device.Send(FakeDevice.AnalysisResult(0, 10.0));
+            device.Send(FakeDevice.Message('F', FakeDevice.Vse, new uint[] { 1, FakeDevice.Scaled(20.0) }));
+
+            Assert.Equal(409, Await(status.Task));
+        }
+
+        [Fact]
         public void RecordingCyclesCallsBackAndWritesTheCsv()
         {
             connect();
@@ -190,9 +201,23 @@ namespace HighSpeedDataAnalyzer.Tests
         public void NoListenerIsAConnectionError()
         {
             device.Dispose();
+            int sockets = FakeDevice.OpenSockets();
             client.start(true);
 
             Assert.Equal(201, Await(status.Task));
+            Assert.Equal(sockets, FakeDevice.OpenSockets());
+        }
+
+        [Fact]
+        public void DeviceResetIsReportedAndTheSocketClosed()
+        {
+            int sockets = FakeDevice.OpenSockets();
+            connect();
+            device.Reset();
+
+            Assert.Contains(Await(status.Task), new[] { 401, 305 }); // by the read or the keep-alive thread
+            Thread.Sleep(500);
+            Assert.Equal(sockets, FakeDevice.OpenSockets());
         }
     }
 }
