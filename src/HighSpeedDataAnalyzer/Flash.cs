@@ -43,6 +43,7 @@ namespace HighSpeedDataAnalyzer
             }
             catch (Exception)
             {
+                sftpClient.Disconnect();
                 return "Connection failed";
             }
 
@@ -107,6 +108,7 @@ namespace HighSpeedDataAnalyzer
             }
             catch (Exception)
             {
+                sftpClient.Disconnect();
                 return "Connection failed";
             }
 

@@ -489,6 +489,7 @@ namespace HighSpeedDataAnalyzer
             zedGraphTD.Height = ClientSize.Height - labelStatus.Height - settingsGridView.Height - vseGridView.Height - resultsGridView.Height - BUTTON_HEIGHT - 30;
             topPaneTD.ReSize(graphics, new RectangleF(0.0f, 0.0f, zedGraphTD.Size.Width, (int)(0.5*zedGraphTD.Size.Height)));
             bottomPaneTD.ReSize(graphics, new RectangleF(0.0f, (int)(0.5*zedGraphTD.Size.Height), zedGraphTD.Size.Width, (int)(0.5*zedGraphTD.Size.Height)));
+            graphics.Dispose();
         }
 
         private void dataGridView_DataError(object sender, DataGridViewDataErrorEventArgs e)
@@ -504,7 +505,10 @@ namespace HighSpeedDataAnalyzer
                 var value = (double)row["Value"];
                 tcpClient.processCalChanges(new CalItem(e.RowIndex, name, value));
             }
-            catch (Exception) {}
+            catch (Exception)
+            {
+                MessageBox.Show("The calibration change was not sent to the device", "Calibration Error");
+            }
         }
 
         private void settingsGridView_CellValueChanged(object sender, DataGridViewCellEventArgs e)
@@ -765,7 +769,7 @@ namespace HighSpeedDataAnalyzer
             {
                 if (tcpClient.getNumberOfCyclesRecorded() > 0)
                 {
-                    var fullPath = Path.Combine(savePath, dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_hh-mm-ss") + ".csv");
+                    var fullPath = Path.Combine(savePath, dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_HH-mm-ss") + ".csv");
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Recording Done. Writing data to " + fullPath));
                     csvDataLogger.logData(fullPath, tcpClient.getRecordedCycles(), tcpClient.getNumberOfCyclesRecorded());
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Saved data to " + fullPath + ".  Running."));
@@ -782,7 +786,7 @@ namespace HighSpeedDataAnalyzer
         {
             if (isAlive)
             {
-                    var fullPath = Path.Combine(savePath, dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_hh-mm-ss") + ".csv");
+                    var fullPath = Path.Combine(savePath, dataSet.Tables[SETTINGS_TABLE_ID].Rows[0][FILENAME] + DateTime.Now.ToString("_MM-dd-yy_HH-mm-ss") + ".csv");
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Recording Done. Writing data to " + fullPath));
                     csvDataLogger.logData(fullPath, data);
                     labelStatus.Invoke(new Action(() => labelStatus.Text = "Saved data to " + fullPath + ".  Running."));
